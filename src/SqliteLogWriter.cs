@@ -122,12 +122,14 @@ namespace System.Data.SQLiteCipher
         /// </summary>
         public override void Write(char[] buffer, int index, int count)
         {
-            TryWrite(() => new string(buffer) + $"[{index}->{index + count}]");
+            var text = new string(buffer);
+            TryWrite(() => text + $"[{index}->{index + count}]");
         }
 
         public override void Write(char[] buffer)
         {
-            TryWrite(() => new string(buffer));
+            var text = new string(buffer);
+            TryWrite(() => text);
         }
 
         public override void Write(float value)
@@ -142,7 +144,7 @@ namespace System.Data.SQLiteCipher
 
         public override void WriteLine(object value)
         {
-            TryWrite(() => value.ToString());
+            TryWrite(() => value?.ToString());
         }
 
         public override void WriteLine(string format, params object[] arg)
@@ -202,12 +204,14 @@ namespace System.Data.SQLiteCipher
 
         public override void WriteLine(char[] buffer, int index, int count)
         {
-            TryWrite(() => new string(buffer) + $"[{index}->{index + count}]");
+            var text = new string(buffer);
+            TryWrite(() => text + $"[{index}->{index + count}]");
         }
 
         public override void WriteLine(char[] buffer)
         {
-            TryWrite(() => new string(buffer));
+            var text = new string(buffer);
+            TryWrite(() => text);
         }
 
         public override void WriteLine(char value)
@@ -231,8 +235,9 @@ namespace System.Data.SQLiteCipher
         /// <summary>
         /// GetContent runs on the background task, so formatting cost and any formatting exception
         /// stay off the calling thread. Captured arguments are read when the task runs, not when
-        /// Write is called. Each message starts its own task, so lines can reach OldWriter out of
-        /// order.
+        /// Write is called; char arrays are copied at the call, as callers reuse them. Each message
+        /// starts its own task, so lines can reach OldWriter out of order, but writes to OldWriter
+        /// are taken one at a time under a lock on it.
         /// </summary>
         public virtual void TryWrite(Func<string> GetContent)
         {
@@ -241,7 +246,10 @@ namespace System.Data.SQLiteCipher
                 var msg = GetContent.Invoke();
 
                 // Every overload, Write included, ends with a line break here.
-                this.OldWriter?.WriteLine(msg);
+                lock (this.OldWriter ?? this)
+                {
+                    this.OldWriter?.WriteLine(msg);
+                }
             });
         }
     }

@@ -19,6 +19,7 @@ namespace Tests
 
         /// <summary>
         /// Waits a bounded time for the expected number of lines, then compares them ignoring order.
+        /// Reads under the locks that writes to either writer take.
         /// </summary>
         private void AssertLines(params string[] expected)
         {
@@ -27,6 +28,7 @@ namespace Tests
             {
                 Thread.Sleep(i == 0 ? 0 : 50);
                 lock (this.target)
+                lock (this.text)
                 {
                     lines = this.text.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
                 }
@@ -38,7 +40,7 @@ namespace Tests
         [Fact]
         public void TextWritesReachTheWrappedWriterEachOnItsOwnLine()
         {
-            var log = new SqliteLogWriter(this.target);
+            var log = new SqliteLogWriter(this.text);
 
             log.Write("text");
             log.Write(42);
@@ -51,15 +53,20 @@ namespace Tests
             log.Write("abc".ToCharArray());
             log.Write("abcd".ToCharArray(), 1, 2);
             log.WriteLine();
+            var burst = new string('b', 1000);
+            for (int i = 0; i < 1000; i++)
+            {
+                log.Write(burst);
+            }
 
-            AssertLines("text", "42", "c", "True", "1", "12", "123", "1234", "abc", "abcd[1->3]",
-                "==================================");
+            AssertLines(Enumerable.Repeat(burst, 1000).Concat(new[] { "text", "42", "c", "True", "1", "12",
+                "123", "1234", "abc", "abcd[1->3]", "==================================" }).ToArray());
         }
 
         [Fact]
         public void ObjectAndDoubleWritesGoOutAsJson()
         {
-            var log = new SqliteLogWriter(this.target);
+            var log = new SqliteLogWriter(this.text);
 
             log.Write(new { rows = 2 });
             log.Write(1.5);
@@ -70,10 +77,10 @@ namespace Tests
         [Fact]
         public void WriterWithOldWriterIsUnwrappedUnlessItsGetterThrows()
         {
-            var outer = new SqliteLogWriter(new SqliteLogWriter(this.target));
+            var outer = new SqliteLogWriter(new SqliteLogWriter(this.text));
             outer.Write("once");
 
-            Assert.Same(this.target, outer.OldWriter);
+            Assert.Same(this.text, outer.OldWriter);
             AssertLines("once");
 
             var throwing = new ThrowingOldWriter();
