@@ -26,12 +26,13 @@ namespace System.Data.SQLiteCipher
         {
             try
             {
-                var pi1 = oldWriter.GetType().GetProperty("OldWriter"
+                var oldWriterProperty = oldWriter.GetType().GetProperty("OldWriter"
                     , Reflection.BindingFlags.Instance | Reflection.BindingFlags.Public |
                       Reflection.BindingFlags.Static);
 
-                // When no such property exists, pi1 is null and the given writer itself is used.
-                this.OldWriter = (TextWriter) pi1?.GetValue(oldWriter, null) ?? oldWriter;
+                // When no such property exists, oldWriterProperty is null and the given writer itself
+                // is used.
+                this.OldWriter = (TextWriter) oldWriterProperty?.GetValue(oldWriter, null) ?? oldWriter;
             }
             catch
             {
