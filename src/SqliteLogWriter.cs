@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -10,7 +9,7 @@ namespace System.Data.SQLiteCipher
     /// Text writer that turns every write into a string and hands it to OldWriter on a background
     /// task, so the caller never waits on the wrapped writer.
     /// </summary>
-    public	class  SqliteLogWriter : TextWriter
+    public class SqliteLogWriter : TextWriter
     {
         public SqliteLogWriter() : this(Console.Out)
         {
